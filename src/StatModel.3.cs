@@ -184,7 +184,7 @@ namespace JALDANIA
                     out IntceptV, out b, out c, out d, out e, out f,
 
                     type,
-                    LagInformationCriteria: 1,
+                    seasonal: 1,
                     null);
 
 

@@ -306,6 +306,13 @@ namespace JALDANIA
 
         }
 
+        private Func<int, double> ae;
+
+        private double ai(int i)
+        {
+            return i + 1;
+        }
+
         public Vector<double> multiPTTest(Matrix<double> resid, int lagsPt, int p, string type)
         {
             int K = resid.ColumnCount;
@@ -753,6 +760,30 @@ namespace JALDANIA
             VAR(temp1, p, starter, out YY1, out Yys1, out ll1, out l1, out resE, out yhat, type, seasonal, exogen);
 
             Block_Granger(temp3, temp1, temp2, YY, YY1, yhat, out Stat, out df, out p_value, l, p, starter, seasonal, exogen);
+        }
+
+        private void BlockGroup(Matrix<double> Y, int[] vcol, out Matrix<double> temp1, out Matrix<double> temp2, out Matrix<double> temp3)
+        {
+            int T = Y.RowCount;
+            int K = Y.ColumnCount;
+            temp1 = new DenseMatrix(T, vcol.Length);
+            temp2 = new DenseMatrix(T, K - vcol.Length);
+
+            for (int i = 0; i < vcol.Length; i++)
+            {
+                temp1.SetColumn(i, Y.Column(vcol[i]));
+            }
+
+            int j = 0;
+            for (int i = 0; i < K; i++)
+            {
+                if (!vcol.Contains(i))
+                {
+                    temp2.SetColumn(j, Y.Column(i));
+                    j++;
+                }
+            }
+            temp3 = temp1.Append(temp2);
         }
     }
         
