@@ -100,12 +100,16 @@ namespace JALDANIA
                 MSH = SSH / (double)(Ky);
             }//define MSH for no const case
             double FStat = MSH / MSR;  //F value of overall significance
-            // Adjusted R² uses Kx regressors and the intercept in its degrees of freedom, whatever
-            // the value of Const.
+            // Adjusted R² uses Kx regressors, plus the intercept when Const == 1, in its degrees
+            // of freedom.
             double R2 = 1 - (1 - F) * (double)(Nx - 1) / (double)(Nx - Kx - 1);
-            // Confidence bounds use a t quantile with Nx - 1 degrees of freedom, while the
-            // p-values below use Nx - Ky.
-            double ts = StudentT.InvCDF(0, 1, (double)(Nx - 1), 1 - alpha / 2);//std t stat
+            if (Const == 0)
+            {
+                R2 = 1 - (1 - F) * (double)Nx / (double)(Nx - Kx);
+            }
+            // Confidence bounds use a t quantile with the residual Nx - Ky degrees of freedom, as
+            // the p-values below do.
+            double ts = StudentT.InvCDF(0, 1, (double)(Nx - Ky), 1 - alpha / 2);//std t stat
 
             double[] Bse = new double[Ky];
             double[] Bt = new double[Ky];
@@ -113,8 +117,7 @@ namespace JALDANIA
             double[] Bll = new double[Ky];
             double[] Blu = new double[Ky];
             // The layout is 15 summary slots, then six blocks of Ky values: coefficients, standard
-            // errors, t values, p-values, lower bounds and upper bounds. res[11] is never set and
-            // stays 0.
+            // errors, t values, p-values, lower bounds and upper bounds.
             double[] res = new double[15 + Ky * 6];
             //
             //－－－－－－－－－－－－－－－－－－－－－－－－－－－－－－－－－－Result of output－－－－－－－－－－－－－－－－－－－－－－－
@@ -127,6 +130,7 @@ namespace JALDANIA
             res[6] = res[0] / res[3]; res[7] = res[1] / res[4]; res[8] = res[2] / res[5];
             res[9] = (double)(Nx);
             res[10] = FStat;
+            res[11] = 1 - FisherSnedecor.CDF(res[3], res[4], FStat);
             res[12] = F; res[13] = R2; res[14] = SE;
             //create individual element of output
             for (int i = 0; i < Ky; i++)
@@ -162,8 +166,8 @@ namespace JALDANIA
                     case "standard":
                         break;
                     case "exp":
-                        // This overwrites the caller's array in place, and the non-positive values
-                        // give NaN or infinity.
+                        // This overwrites the array in place (LSreg passes a copy), and the
+                        // non-positive values give NaN or infinity.
                         Yinput[i] = Math.Log(Yinput[i],Math.E);
                         break;
                     case "quadratic":
@@ -213,8 +217,8 @@ namespace JALDANIA
         {
             // Each transform switch ignores the names it does not handle, so all three calls may
             // run and at most the ones matching submodel change the data.
-            Yinput = TransformYinput(submodel,Yinput);
-            Xinput = TransformXinput(submodel,Xinput);
+            Yinput = TransformYinput(submodel,(double[])Yinput.Clone());
+            Xinput = TransformXinput(submodel,(double[,])Xinput.Clone());
             // For "power", both sides are logged, so the linear fit estimates log y = a + b·log x.
             TransformXinputYinput(submodel,ref Xinput,ref Yinput);
 
@@ -347,18 +351,19 @@ namespace JALDANIA
             }
             VectorBuilder<double> vb = Vector<double>.Build;
 
-            // The weights use filter_Length - 1, which equals the period when the period is even;
-            // for an odd period the length is the period itself, so the weights sum to more than
-            // 1.
+            // The weights are 1/period, so an odd period gives equal weights that sum to 1.
             Vector<double> filter = vb.Dense(
                 filter_Length, 
-                i => 1.0 / (filter_Length - 1.0));
+                i => 1.0 / period);
 
-            filter[0] = 1.0 / (2.0 * (filter_Length - 1.0));
-            // Both end taps get half weight: with period 4, filter_Length is 5 and the taps are
-            // 1/8, 1/4, 1/4, 1/4, 1/8, summing to 1, so each season position counts equally in the
-            // centred moving average.
-            filter[filter_Length - 1] = 1.0 / (2.0 * (filter_Length - 1.0));
+            if (period % 2 == 0)
+            {
+                filter[0] = 1.0 / (2.0 * (filter_Length - 1.0));
+                // For an even period both end taps get half weight: with period 4, filter_Length
+                // is 5 and the taps are 1/8, 1/4, 1/4, 1/4, 1/8, summing to 1, so each season
+                // position counts equally in the centred moving average.
+                filter[filter_Length - 1] = 1.0 / (2.0 * (filter_Length - 1.0));
+            }
 
             Vector<double> trends = convolution(yt, filter, "same");
             starter_trend = starter + filter_Length / 2;
@@ -388,7 +393,7 @@ namespace JALDANIA
             // Rotates the season averages so that figure[0] lines up with the position numbered by
             // starter, because season_avg is indexed from the first trend point, which is
             // filter_Length / 2 positions later.
-            int base_mod = period - starter_trend + 1;
+            int base_mod = ((period - starter_trend + 1) % period + period) % period;
             int offset = 0;
             for (int i = 0; i < period; i++)
             {
@@ -399,9 +404,9 @@ namespace JALDANIA
             int starter_int = starter - 1;
             if (starter_int < 0)
             {
-                // Only reached when starter is below 1; the index is raised so that the modulo
-                // below stays non-negative.
-                starter_int = period - starter_int;
+                // Only reached when starter is below 1; the index is raised by one period so that
+                // the modulo below stays non-negative and congruent.
+                starter_int = period + starter_int;
             }
             for (int j = 0; j < yt_length; j++)
             {
