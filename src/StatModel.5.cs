@@ -150,17 +150,17 @@ namespace JALDANIA
                 cnstT = cnstT.RemoveColumn(1);
                 cnstT.SetSubMatrix(0, T - p, 0, 1,
                     builder.Dense(T - p, 1, (row, column) => T - p - row));
-                // The forecast trend continues above the in-sample start; for example T-p = 10 and
-                // outofsample = 3 gives 13, 12, 11.
-                cnst = builder.Dense(outofsample, 1, (row, column) => outofsample + T - p - row);
+                // The forecast trend continues the in-sample count-down; for example T-p = 10 and
+                // outofsample = 3 gives 0, -1, -2.
+                cnst = builder.Dense(outofsample, 1, (row, column) => -row);
             }
-            else if (type == "constant+trend")
+            else if (type == "constant+trend" || type == "both")
             {
                 type_ncol = 2;
                 cnstT.SetSubMatrix(0, T - p, 1, 1,
                     builder.Dense(T - p, 1, (row, column) => T - p - row));
                 cnst.SetSubMatrix(0, outofsample, 1, 1,
-                    builder.Dense(outofsample, 1, (row, column) => outofsample + T - p - row));
+                    builder.Dense(outofsample, 1, (row, column) => -row));
             }
             
             int datamat_ncol = p * col + type_ncol + nExogen + nseasonVars;
@@ -313,7 +313,7 @@ namespace JALDANIA
                 cnst.SetSubMatrix(0, nobs - p, 0, 1,
                     builder.Dense(nobs - p, 1, (row, col) => nobs - p - row));
             }
-            else if (type == "constant+trend")
+            else if (type == "constant+trend" || type == "both")
             {
                 type_ncol = 2;
                 cnst.SetSubMatrix(0, nobs - p, 1, 1,

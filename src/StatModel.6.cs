@@ -205,15 +205,14 @@ public void VAR_forecast(
         intercept = 1;
         deter2 = deter2.RemoveColumn(1);
         deter2.SetSubMatrix(0, T - p, 0, 1, Matrix<double>.Build.Dense(T - p,1, (row, col)=>row));
-        // The trend value for the first forecast step is row - 1 without seasonals but row with
-        // them. The in-sample trend counts 0..T-p-1, so these values do not continue that count.
-        deter = Matrix<double>.Build.Dense(nForecast,1, (row, col)=>(ss!=0)? col+row : col+row-1);
+        // The in-sample trend counts 0..T-p-1, and the forecast rows continue with T-p.
+        deter = Matrix<double>.Build.Dense(nForecast,1, (row, col)=>T - p + row);
     }
     else if (type == "both")
     {
         intercept = 2;
         deter2.SetSubMatrix(0, T - p, 1, 1, Matrix<double>.Build.Dense(T - p,1, (row, col)=>row));
-        deter.SetSubMatrix(0, nForecast, 1, 1, Matrix<double>.Build.Dense(nForecast,1, (row, col)=>(ss!=0)? col+row : col+row-1));
+        deter.SetSubMatrix(0, nForecast, 1, 1, Matrix<double>.Build.Dense(nForecast,1, (row, col)=>T - p + row));
     }
 
     // The regressor count per equation sets the degrees of freedom for Sigma.
@@ -476,7 +475,8 @@ private Matrix<double>[] Phi_varest(Matrix<double>[] a_coef, int nstep, int p) {
             }
 
             int c = y.ColumnCount;
-            Matrix<double> f_cast_ofs = VAR_outofsample(y, p, n_ofs, starter, ci, type, frequency, null, null);
+            Matrix<double> exogFcast = exog == null ? null : exog.SubMatrix(n_ofs, r - n_ofs, 0, exog.ColumnCount);
+            Matrix<double> f_cast_ofs = VAR_outofsample(y, p, n_ofs, starter, ci, type, frequency, exog, exogFcast);
             // Rows n_ofs onward are compared against the forecasts, so VAR_outofsample must return
             // r - n_ofs rows and c columns.
             Matrix<double> f_orig_data = y.SubMatrix(n_ofs, (r - n_ofs), 0, c);
@@ -495,7 +495,8 @@ private Matrix<double>[] Phi_varest(Matrix<double>[] a_coef, int nstep, int p) {
             }
 
             int c = y.ColumnCount;
-            Matrix<double> f_cast_ofs = VAR_outofsample(y, p, n_ofs, starter, ci, type, frequency, exog, null);
+            Matrix<double> exogFcast = exog == null ? null : exog.SubMatrix(n_ofs, r - n_ofs, 0, exog.ColumnCount);
+            Matrix<double> f_cast_ofs = VAR_outofsample(y, p, n_ofs, starter, ci, type, frequency, exog, exogFcast);
             System.Console.WriteLine(" f_cast_ofs {0} ", f_cast_ofs);
 
             Matrix<double> f_orig_data = y.SubMatrix(n_ofs, (r - n_ofs), 0, c);
@@ -506,9 +507,9 @@ private Matrix<double>[] Phi_varest(Matrix<double>[] a_coef, int nstep, int p) {
             for (int i = 0; i < c; i++)
             {
                 Vector<double> temp = f_orig_data.Column(i, 0, f_orig_data.RowCount) - f_cast_ofs.Column(i, 0, f_cast_ofs.RowCount);
-                // A vector times a vector is the dot product, so this is a sum of squared errors
-                // and is not divided by the row count.
-                res_total_mse[i] = temp * temp;
+                // A vector times a vector is the dot product, so the sum of squared errors is
+                // divided by the row count to give the mean.
+                res_total_mse[i] = temp * temp / (r - n_ofs);
             }
 
             res_total_mse[c] = 0;

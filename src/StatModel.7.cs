@@ -370,7 +370,7 @@ namespace JALDANIA
                 dsdet = dsdet.RemoveColumn(1);
                 dsdet.SetSubMatrix(0, (a - p), 0, 1, (MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(a - p, 1, (i, j) => (i + j + p + 1))));
             }
-            else if (type == "constant+trend")
+            else if (type == "constant+trend" || type == "both")
             {
                 Det = 2;
                 dsdet.SetSubMatrix(0, (a - p), 1, 1, (MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(a - p, 1, (i, j) => (i + j + p + 1))));
@@ -488,7 +488,7 @@ namespace JALDANIA
             {
                 Det = 1;
             }
-            else if (type == "constant+trend")
+            else if (type == "constant+trend" || type == "both")
             {
                 Det = 2;
             }

@@ -659,8 +659,8 @@ namespace JALDANIA
 				// Lag order j+1 takes the first (j+1)·M lag columns of the same sample.
 				Matrix<double> Xmatrix = Yin.SubMatrix(0, origT - lagmax, 0, (j + 1) * M);
 				if (nc != 0) {Xmatrix = Xmatrix.Append(Yconst); }
-				if (ne != 0) { Xmatrix = Xmatrix.Append(exogen); }
-				if (nse != 0) { Xmatrix = Xmatrix.Append(season); }
+				if (ne != 0) { Xmatrix = Xmatrix.Append(exogen.SubMatrix(lagmax, origT - lagmax, 0, ne)); }
+				if (nse != 0) { Xmatrix = Xmatrix.Append(season.SubMatrix(lagmax, origT - lagmax, 0, nse)); }
 				int ncol = Xmatrix.ColumnCount;
 				Matrix<double> B = Xmatrix.Transpose().Multiply(Xmatrix).Inverse().Multiply(Xmatrix.Transpose()).Multiply(Ydep);
 				Matrix<double> U = Ydep.Subtract(Xmatrix.Multiply(B));
@@ -669,13 +669,13 @@ namespace JALDANIA
 				Matrix<double> Sigma = U.TransposeThisAndMultiply(U).Divide(origT - lagmax);
 				// A singular Sigma is replaced by 1e-12, so that the logarithm below stays finite.
 				double detSigma = (Sigma.Determinant() == 0) ? 1e-12: Sigma.Determinant();
-				// The penalty counts M²·lags plus M·nc parameters; exogenous and season columns
-				// are not counted here, although FPE does count them through ncol.
-				double AIC = Math.Log(detSigma) + 2.0 / (origT - lagmax) * (M * M * (j + 1) + M * nc);
+				// The penalty counts M²·lags plus M parameters for each deterministic, exogenous
+				// and season column, as FPE does through ncol.
+				double AIC = Math.Log(detSigma) + 2.0 / (origT - lagmax) * (M * M * (j + 1) + M * (nc + ne + nse));
 				criteria[0, j] = AIC;
-				double SC = Math.Log(detSigma) + 2 * Math.Log(Math.Log(origT - lagmax)) / (origT - lagmax) * (M * M * (j + 1) + M * nc);
+				double SC = Math.Log(detSigma) + 2 * Math.Log(Math.Log(origT - lagmax)) / (origT - lagmax) * (M * M * (j + 1) + M * (nc + ne + nse));
 				criteria[1, j] = SC;
-				double HQ = Math.Log(detSigma) + Math.Log(origT - lagmax) / (origT - lagmax) * (M * M * (j + 1) + M * nc);
+				double HQ = Math.Log(detSigma) + Math.Log(origT - lagmax) / (origT - lagmax) * (M * M * (j + 1) + M * (nc + ne + nse));
 				criteria[2, j] = HQ;
 				double FPE = detSigma * Math.Pow(((double)origT - lagmax + ncol) / ((double)origT - lagmax - ncol), M);
 				criteria[3, j] = FPE;
@@ -740,15 +740,14 @@ namespace JALDANIA
 			{
 				nConst = 1;
 				YconstHelper = YconstHelper.RemoveColumn(1);
-				// This trend starts at T + p, while the "both" case below and the forecast rows
-				// start at T + 1.
-				YconstHelper.SetSubMatrix(0, T - p, 0, 1, mb.Dense(T - p, 1, (i, j) => T +p +i));
+				// The sample trend runs p + 1 ... T and the forecast rows continue with T + 1.
+				YconstHelper.SetSubMatrix(0, T - p, 0, 1, mb.Dense(T - p, 1, (i, j) => p + 1 + i));
 				YforcastHelper = mb.Dense(nForecast, 1, (i, j) => i + T - p + p +1);
 			}
 			else if (type == "both")
 			{
 				nConst = 2;
-				YconstHelper.SetSubMatrix(0, T - p, 1, 1, mb.Dense(T - p, 1, (i, j) => i + T - p + p + 1));
+				YconstHelper.SetSubMatrix(0, T - p, 1, 1, mb.Dense(T - p, 1, (i, j) => p + 1 + i));
 				YforcastHelper.SetSubMatrix(0, nForecast, 1, 1, mb.Dense(nForecast, 1, (i, j) => i + T - p + p + 1));
 			}
 
