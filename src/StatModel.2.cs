@@ -450,9 +450,6 @@ namespace JALDANIA
                 }
                 else
                 {
-                    System.Console.WriteLine(x1.ToString());
-                    System.Console.ReadKey();
-
                     DenseMatrix tempx = x1;
 
                     int temp_a = 0;
@@ -709,10 +706,6 @@ namespace JALDANIA
         private double boot_fn2(Matrix<double> pred, Matrix<double> res, Matrix<double> Xtemp, Matrix<double> vcov, Func<Matrix < double >, Matrix<double>, Matrix<double>> vcov_fn, Matrix<double> R, int N, int r, int index, double s = 1)
         {
         
-            System.Console.WriteLine();
-            System.Console.WriteLine(Xtemp.ToString());
-            System.Console.ReadKey();
-
             double[] random_normal_vars = new double[res.RowCount];
             Normal.Samples(new MersenneTwister(RandomSeed.Robust() + index, true), random_normal_vars, 0.0, s);
 
@@ -747,8 +740,6 @@ namespace JALDANIA
 
                     Matrix<double> Zbm = pred + Pointwise_multiplication(res, random_normal_vars);
                     Zb = Xtemp.Transpose().Multiply(Xtemp).Inverse().Multiply(Xtemp.Transpose()).Multiply(Zbm);
-                    System.Console.WriteLine(Zb.ToString());
-                    System.Console.ReadKey();
                     Matrix<double> e1 = Zbm.Subtract(Xtemp.Multiply(Zb));
                     // Falls back to a residual covariance with divisor (rows - r), where r is the
                     // per-equation parameter count, and then expands it like the main estimate.

@@ -255,7 +255,7 @@ namespace JALDANIA
             }
 
             int mk = x.ColumnCount;
-            Matrix<double>[] irsample_t = new Matrix<double>[nstep + 1];
+            Matrix<double>[] irsample_t = new Matrix<double>[mk];
             MatrixBuilder<double> MatrixB = Matrix<double>.Build;
             for (int j = 0; j < mk; j++)
             {

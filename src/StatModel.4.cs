@@ -755,11 +755,11 @@ namespace JALDANIA
             Matrix<double> resE = new DenseMatrix(T1, i);
             Matrix<double> yhat = new DenseMatrix(T1, i);
 
-            // The restricted VAR uses only the vcol block, and its fitted values feed the block
+            // The restricted VAR uses only the vcol block, and its residuals feed the block
             // test against the full model.
             VAR(temp1, p, starter, out YY1, out Yys1, out ll1, out l1, out resE, out yhat, type, seasonal, exogen);
 
-            Block_Granger(temp3, temp1, temp2, YY, YY1, yhat, out Stat, out df, out p_value, l, p, starter, seasonal, exogen);
+            Block_Granger(temp3, temp1, temp2, YY, YY1, resE, out Stat, out df, out p_value, l, p, starter, seasonal, exogen);
         }
 
         private void BlockGroup(Matrix<double> Y, int[] vcol, out Matrix<double> temp1, out Matrix<double> temp2, out Matrix<double> temp3)

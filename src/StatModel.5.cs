@@ -591,9 +591,8 @@ namespace JALDANIA
             }
             
             int ncol = x.ColumnCount;
-            // The result has nstep+1 slots but only the first ncol are filled; it is indexed by
-            // shocked variable.
-            Matrix<double>[] IRcoef = new Matrix<double>[nstep + 1];
+            // The result has one slot per shocked variable.
+            Matrix<double>[] IRcoef = new Matrix<double>[ncol];
             var builder = Matrix<double>.Build;
             
             for (int i = 0; i < ncol; i++)

@@ -32,5 +32,14 @@ namespace JALDANIA.Tests
             }
             return y;
         }
+
+        public static void Near(double[] expected, double[] actual, int digits)
+        {
+            Xunit.Assert.Equal(expected.Length, actual.Length);
+            for (int i = 0; i < expected.Length; i++)
+            {
+                Xunit.Assert.Equal(expected[i], actual[i], digits);
+            }
+        }
     }
 }
