@@ -306,11 +306,14 @@ namespace JALDANIA
         {
 
             int NumberRow = datamat.ColumnCount;
-            int n = obs;
+            int n = dynamic ? obs - 1 : obs;
             // The first K columns of datamat are the dependent variables, and the rest are
             // regressors shared by all K.
             Matrix<double> y = datamat.SubMatrix(0, obs, 0, K);
             Matrix<double> x = datamat.SubMatrix(0, obs, K, NumberRow - K);
+            // kcol counts the regressors of Xdata: the columns of x, plus the lagged dependent in
+            // the dynamic form.
+            int kcol = dynamic ? x.ColumnCount + 1 : x.ColumnCount;
             Matrix<double> Xdata;
             Matrix<double> ydata;
 
@@ -327,17 +330,17 @@ namespace JALDANIA
 
             MathNet.Numerics.LinearAlgebra.Vector<double> pca_process2 = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(n - m + 1);
 
-            processRE = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(n - m, K);
+            processRE = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(n - kcol + 2, K);
 
             MathNet.Numerics.LinearAlgebra.Vector<double> pca_process3 = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(n - m );
 
             processME = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(n - m , K);
             MathNet.Numerics.LinearAlgebra.Vector<double> pca_process4 = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(n - m);
 
-            processScoreCUSUM = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(n + 1, K);
+            processScoreCUSUM = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(n + 1, K * (kcol + 1));
             MathNet.Numerics.LinearAlgebra.Vector<double> PCA_process7 = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(n + 1);
 
-            processScoreMOSUM = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(n + 1, K);
+            processScoreMOSUM = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(n - m + 1, K * (kcol + 1));
             MathNet.Numerics.LinearAlgebra.Vector<double> PCA_process9 = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(n + 1);
 
             for (int i = 0; i < K; i++)
@@ -345,8 +348,8 @@ namespace JALDANIA
                 
                 ydata = x;
                 Vector<double> temp = y.Column(i);
-                // Dynamic form: the dependent variable lagged by one replaces the first regressor
-                // column, and the first observation is lost, so n becomes obs - 1.
+                // Dynamic form: the dependent variable lagged by one is added as the first regressor
+                // column, and the first observation is lost, so n is obs - 1.
                 if (dynamic == true)
                 {
 
@@ -363,11 +366,6 @@ namespace JALDANIA
                     Xdata = x;
                     ydata = temp.ToColumnMatrix();
                 }
-
-
-                // kcol counts the regressors in x, which is also the column count of Xdata in both
-                // branches.
-                int kcol = x.ColumnCount;
 
                 switch (typeS)
 
@@ -399,13 +397,13 @@ namespace JALDANIA
 
                     case 4:
                         {
-                            ScoreCUSUM(Xdata, ydata, "OLS-basd MOSUM test", n, h, i);
+                            processScoreCUSUM.SetSubMatrix(0, n + 1, i * (kcol + 1), kcol + 1, ScoreCUSUM(Xdata, ydata, "OLS-basd MOSUM test", n, h, i));
                             break;
                         }
 
                     case 5:
                         {
-                            ScoreMOSUM(Xdata, ydata, "Scored-based MOSUM test", n, h, i);
+                            processScoreMOSUM.SetSubMatrix(0, n - m + 1, i * (kcol + 1), kcol + 1, ScoreMOSUM(Xdata, ydata, "Scored-based MOSUM test", n, h, i));
                             break;
                         }
 
@@ -565,7 +563,7 @@ namespace JALDANIA
             if (rescale == true)
             {
 
-                for (int i = 0; i < n - m + 1; i++)
+                for (int i = 0; i < n - m; i++)
                 {
 
 
@@ -617,7 +615,7 @@ namespace JALDANIA
             }
 
 
-            Vector<double> uniTest = testvalue.Multiply(regcoeff);
+            Vector<double> uniTest = testvalue.Transpose().Multiply(regcoeff) * m / (Math.Sqrt(n) * SigmaR);
 
             Vector<double> fit = pava(uniTest);
 
@@ -733,7 +731,7 @@ namespace JALDANIA
         /// the inverse of the root of their cross-product. Window sums are taken as differences of
         /// cumulative sums m apart.
         /// </summary>
-        public static void ScoreMOSUM(Matrix<double> Xdata, Matrix<double> ydata, string name, int n, double h, int index)
+        public static Matrix<double> ScoreMOSUM(Matrix<double> Xdata, Matrix<double> ydata, string name, int n, double h, int index)
 
         {
             Vector<double> ydataV = ydata.Column(0);
@@ -799,7 +797,7 @@ namespace JALDANIA
 
             index++;
 
-
+            return cusumM;
 
         }
 
@@ -807,7 +805,7 @@ namespace JALDANIA
         /// Score CUSUM. It builds the same scores as ScoreMOSUM and decorrelates their full
         /// cumulative sum instead of window differences.
         /// </summary>
-        public static void ScoreCUSUM(Matrix<double> Xdata, Matrix<double> ydata, string name, int n, double h, int index)
+        public static Matrix<double> ScoreCUSUM(Matrix<double> Xdata, Matrix<double> ydata, string name, int n, double h, int index)
 
         {
             Vector<double> ydataV = ydata.Column(0);
@@ -858,7 +856,7 @@ namespace JALDANIA
 
             index++;
 
-
+            return cusumS;
 
         }
 
@@ -920,7 +918,16 @@ namespace JALDANIA
                     }
                 }
             }
-            Vector<double> fit = Vector<double>.Build.Dense(ghat);
+            // Each block's mean is spread over the positions it covers, up to knots[b].
+            double[] spread = new double[w.Length];
+            for (int b = 0, j = 0; j < w.Length; b++)
+            {
+                for (; j <= knots[b]; j++)
+                {
+                    spread[j] = ghat[b];
+                }
+            }
+            Vector<double> fit = Vector<double>.Build.Dense(spread);
             return fit;
 
 

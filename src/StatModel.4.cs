@@ -406,12 +406,11 @@ namespace JALDANIA
             bool bl = false;
             var scaled = scale(resid, bl); // 원래 normaltest 는 R 에서 scale 인자 알 수 없는 값이 들어옴 
 
-            var cholNormX = cholNorm(resid); // cholNorm for Z , Normalized Data
+            var cholNormX = cholNorm(scaled); // cholNorm for Z , Normalized Data
 
-            // The residuals are whitened by the inverse of the transposed Cholesky factor of
-            // resid'resid/T. The result has identity covariance only when the residual columns are
-            // centred. The scaled matrix is computed above but not used here.
-            var aV = resid.Multiply(cholNormX.Inverse());
+            // The standardised residuals are whitened by the inverse of the transposed Cholesky
+            // factor of scaled'scaled/T, which gives them identity covariance.
+            var aV = scaled.Multiply(cholNormX.Inverse());
             var xtV = apply(aV, 3);  // transposed for Matrix X 
             var x2V = apply(aV, 4); // Matrix for X^2
 

@@ -355,8 +355,8 @@ namespace JALDANIA
 
             int Det = 0;
 
-            // The trend column below holds p+1 .. a, the original time index of each row that
-            // survives the first p rows being dropped.
+            // The trend column below counts down from a - p to 1, as in VAR, so the split model
+            // nests the baseline VAR.
             Matrix<double> dsdet = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense((a - p), 2, (1));
 
             if (type == "constant")
@@ -368,12 +368,12 @@ namespace JALDANIA
             {
                 Det = 1;
                 dsdet = dsdet.RemoveColumn(1);
-                dsdet.SetSubMatrix(0, (a - p), 0, 1, (MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(a - p, 1, (i, j) => (i + j + p + 1))));
+                dsdet.SetSubMatrix(0, (a - p), 0, 1, (MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(a - p, 1, (i, j) => (a - p - i))));
             }
             else if (type == "constant+trend" || type == "both")
             {
                 Det = 2;
-                dsdet.SetSubMatrix(0, (a - p), 1, 1, (MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(a - p, 1, (i, j) => (i + j + p + 1))));
+                dsdet.SetSubMatrix(0, (a - p), 1, 1, (MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(a - p, 1, (i, j) => (a - p - i))));
             }
 
 
