@@ -524,6 +524,7 @@ namespace JALDANIA
 
 
             var OmgVec = new DenseVector(Ntot);
+            var OmgPos = new DenseMatrix(Omg.RowCount, Omg.ColumnCount);
             k = 0;
             // vech of Omg: the lower triangle is read column by column, which matches the column
             // order duplicate_fn assumes.
@@ -534,6 +535,8 @@ namespace JALDANIA
                     if (OmgBool[i, K0] == 1.0)
                     {
                         OmgVec[k] = Omg[i, K0];
+                        OmgPos[i, K0] = k;
+                        OmgPos[K0, i] = k;
                         k = k + 1;
                     }
                 }
@@ -544,15 +547,15 @@ namespace JALDANIA
 
             i = 0;
             int m0;
-            // Finds the vech position of each cause/non-cause covariance by comparing values
-            // rather than indices. N then counts every match found.
+            // Finds the vech position of each cause/non-cause covariance by its row and column in
+            // Omg, so N counts one match for each.
             for (m0 = 0; m0 < OmgVec.Count; m0++)
             {
                 for (i = 0; i < OmgIndx.RowCount; i++)
                 {
                     for (K0 = 0; K0 < OmgIndx.ColumnCount; K0++)
                     {
-                        if (OmgVec[m0] == OmgIndx[i, K0])
+                        if (m0 == OmgPos[indx[i], cause[K0]])
                         {
                             OmgIndxv[k] = m0;
                             k++;

@@ -476,20 +476,20 @@ namespace JALDANIA
             tempVector.Sum();
 
             var squareVector = subsedVal.PointwiseMultiply(subsedVal);
-            var squareVVector = squareVector.Sum() / (T - 0);
+            var squareVVector = squareVector.Sum() / (K * T);
 
             var cubeVector = squareVector.PointwiseMultiply(subsedVal);  // 3 승
-            var cubeVVector = cubeVector.Sum() / T;
+            var cubeVVector = cubeVector.Sum() / (K * T);
 
             var quadVector = cubeVector.PointwiseMultiply(subsedVal);  // 4 승
-            var quadVVector = quadVector.Sum() / T; // quadVector$
+            var quadVVector = quadVector.Sum() / (K * T); // quadVector$
 
             // sb1 is the squared skewness m3/m2^1.5, and sb2 is the kurtosis m4/m2^2, both using
-            // divisor T. The statistic has 2 degrees of freedom.
+            // divisor K*T, the pooled length. The statistic has 2 degrees of freedom.
             var sb1 = Math.Pow(cubeVVector / Math.Pow(squareVVector, (1.5)), 2);
             var sb2 = quadVVector / Math.Pow(squareVVector, 2);
 
-            var statVal = T * sb1 / 6 + (T * Math.Pow(sb2 - 3, 2)) / 24;
+            var statVal = K * T * sb1 / 6 + (K * T * Math.Pow(sb2 - 3, 2)) / 24;
             double dfVal = 2;
             var pVal = ChiPvalue(statVal, dfVal);
 
@@ -667,9 +667,8 @@ namespace JALDANIA
 
                 var r2 = 1 - covRes[0, 0] / covTempVal[0, 0];
                 double statVal = r2 * (resid.RowCount - p);
-                // This uses p-1 degrees of freedom for a p-lag regression, and gives 0 when p is
-                // 1.
-                var dfVal = p - 1;
+                // One degree of freedom for each of the p lags.
+                var dfVal = p;
                 var pVal = ChiPvalue(statVal, dfVal);
 
                 val_f[h, index++] = 0 + dfVal; // degress of freedom

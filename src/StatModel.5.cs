@@ -494,10 +494,10 @@ namespace JALDANIA
                 {
                     Matrix<double> temp_x = matlag;
                     
-                    if (type != "none")
+                    if (x2.ColumnCount > p * ncol)
                     {
                         // The deterministic, seasonal and exogenous regressors come from the
-                        // fitted datamat, past the lag columns.
+                        // fitted datamat, past the lag columns, whenever it has any.
                         temp_x = matlag.Append(x2.SubMatrix(j, 1, p * ncol, x2.ColumnCount - p * ncol));
                     }
                     

@@ -673,9 +673,9 @@ namespace JALDANIA
 				// and season column, as FPE does through ncol.
 				double AIC = Math.Log(detSigma) + 2.0 / (origT - lagmax) * (M * M * (j + 1) + M * (nc + ne + nse));
 				criteria[0, j] = AIC;
-				double SC = Math.Log(detSigma) + 2 * Math.Log(Math.Log(origT - lagmax)) / (origT - lagmax) * (M * M * (j + 1) + M * (nc + ne + nse));
+				double SC = Math.Log(detSigma) + Math.Log(origT - lagmax) / (origT - lagmax) * (M * M * (j + 1) + M * (nc + ne + nse));
 				criteria[1, j] = SC;
-				double HQ = Math.Log(detSigma) + Math.Log(origT - lagmax) / (origT - lagmax) * (M * M * (j + 1) + M * (nc + ne + nse));
+				double HQ = Math.Log(detSigma) + 2 * Math.Log(Math.Log(origT - lagmax)) / (origT - lagmax) * (M * M * (j + 1) + M * (nc + ne + nse));
 				criteria[2, j] = HQ;
 				double FPE = detSigma * Math.Pow(((double)origT - lagmax + ncol) / ((double)origT - lagmax - ncol), M);
 				criteria[3, j] = FPE;

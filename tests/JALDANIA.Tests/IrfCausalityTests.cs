@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using MathNet.Numerics.LinearAlgebra;
 using Xunit;
 
@@ -39,6 +40,22 @@ namespace JALDANIA.Tests
             }
             Assert.Equal(3, lo.Length);
             Assert.Equal(3, up2.Length);
+        }
+
+        [Fact]
+        public void BootstrapKeepsExogenousColumnsWithoutDeterministicTerms()
+        {
+            var y = Data.Var2(50, 7);
+            var exog = Matrix<double>.Build.DenseOfColumnArrays(Data.Noise(50, 9));
+            sm.VAR(y, 1, 1, out datamat, out A, out B, out sigma, out resid, out fitted, "none", 1, exog);
+            Matrix<double>[] ir, lo, up;
+            sm.irf_varest(y, 1, "none", 1, out ir, out lo, out up, A, B, sigma, resid, datamat, 1, exog, 3, 0.95, 20);
+            Assert.Equal(2, lo.Length);
+            for (int m = 0; m < 2; m++)
+            {
+                Assert.Equal(3, up[m].RowCount);
+                Assert.True((up[m] - lo[m]).Enumerate().All(d => d >= 0));
+            }
         }
 
         [Fact]

@@ -47,8 +47,9 @@ namespace JALDANIA.Tests
         {
             int[] sel;
             Matrix<double> crit;
-            // numpy: every order on rows 3..39, Sigma = U'U / 37, penalty M^2 j + M (deterministic + exogenous)
-            double[,] both = { { -4.8841888348, -4.7306958567, -4.4488056151, 0.0075904686 }, { -4.7010539377, -4.4861637684, -4.0915174302, 0.0091699248 }, { -4.560758373, -4.2844710124, -3.7770685777, 0.0106642572 } };
+            // numpy: every order on rows 3..39, Sigma = U'U / 37, penalty M^2 j + M (deterministic + exogenous);
+            // VARselect's columns are AIC, SC (ln 37 / 37), HQ (2 ln ln 37 / 37), FPE, and VAR_select's AIC, HQ, SC, FPE
+            double[,] both = { { -4.8841888348, -4.4488056151, -4.7306958567, 0.0075904686 }, { -4.7010539377, -4.0915174302, -4.4861637684, 0.0091699248 }, { -4.560758373, -3.7770685777, -4.2844710124, 0.0106642572 } };
             double[,] constant = { { -4.8845828473, -4.7617884648, -4.5362762716, 0.0075751186 }, { -4.707609863, -4.5234182893, -4.1851499995, 0.0090786235 }, { -4.57775845, -4.3321696851, -3.8811452986, 0.0104214406 } };
             sm.VARselect(Data.Var2(40, 5), 3, out sel, out crit, "both", null, Exog);
             Assert.Equal(new[] { 1, 1, 1, 1 }, sel);
