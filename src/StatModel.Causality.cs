@@ -336,7 +336,7 @@ namespace JALDANIA
             // Wald statistic divided by the number of restrictions N. It is compared against F(g,
             // df), and g equals N here because each of the p lags of each cause enters each of the
             // K-Bns other equations.
-            Matrix<double> Fgc = (Matrix<double>)(Rmat * est0).Transpose() * (Rmat * varcov * Rmat.Transpose()).Inverse() * (Matrix<double>)Rmat * (Matrix<double>)est0 / N;
+            Matrix<double> Fgc = (Rmat * est0).Transpose() * (Rmat * varcov * Rmat.Transpose()).Inverse() * Rmat * est0 / N;
 
 
             double boot_p = 0.0;
@@ -375,7 +375,7 @@ namespace JALDANIA
                 // cause lag inside a non-cause equation. Each equation is refitted on its kept
                 // regressors only, so pred and res below come from the model restricted under the
                 // null.
-                Matrix<double> ind_t = (Matrix<double>)new DenseMatrix(c, r) + 1.0;
+                Matrix<double> ind_t = new DenseMatrix(c, r) + 1.0;
                 for (i = 0; i < ind_t.ColumnCount; i++) { for (K0 = 0; K0 < ind_t.RowCount; K0++) { for (K1 = 0; K1 < ms3.GetLength(0); K1++) { for (int m = 0; m < ind2.GetLength(0); m++) { if (K0 == ind2[m] && i == ms3[K1]) { ind_t[K0, i] = 0.0; } } } } }
 
                 var bmlm = new DenseVector(x.RowCount);
@@ -416,7 +416,7 @@ namespace JALDANIA
                     Vector<double> ssem = Xtl.Transpose().Multiply(Xtl).Inverse().Multiply(Xtl.Transpose()).Multiply(bmlm);
 
                     Vector<double> res = bmlm.Subtract(Xtl.Multiply(ssem));
-                    Vector<double> pred = (Vector<double>)bmlm - res;
+                    Vector<double> pred = bmlm - res;
 
                     preds.SetColumn(i, pred);
                     ress.SetColumn(i, res);
@@ -429,7 +429,7 @@ namespace JALDANIA
                 {
                     DenseMatrix tempx = x1;
 
-                    Matrix<double> left_ind = (Matrix<double>)tempx.Transpose() * (Matrix<double>)tempx;
+                    Matrix<double> left_ind = tempx.Transpose() * tempx;
                     Matrix<double> right_inv = (Rmat * varcov * Rmat.Transpose()).Inverse();
 
                     boot_p = 0.0;
@@ -488,7 +488,7 @@ namespace JALDANIA
 
             // Residual covariance with a small-sample divisor of T minus the number of regressors
             // per equation. The guard above keeps this divisor positive.
-            Matrix<double> Omg = residual.Transpose() * residual / (T - ((double)col - (double)K));
+            Matrix<double> Omg = residual.Transpose() * residual / (T - (col - K));
 
             int[] indx = new int[K - Bns];
             index = 0;
@@ -574,7 +574,7 @@ namespace JALDANIA
             Matrix<double> ginv = ginv_fn(duplicate_fn(K));
             // Wald statistic for the selected covariances being zero. It is scaled by T and
             // referred to a chi-squared distribution with N degrees of freedom.
-            double Fic = (Vector<double>)(T * OmgVec) * ss.Transpose() * ginv_fn((Matrix<double>)(2.0 * ss) * ginv * Omg.KroneckerProduct(Omg) * ginv.Transpose() * ss.Transpose()) * (Matrix<double>)ss * (Vector<double>)OmgVec;
+            double Fic = T * OmgVec * ss.Transpose() * ginv_fn(2.0 * ss * ginv * Omg.KroneckerProduct(Omg) * ginv.Transpose() * ss.Transpose()) * ss * OmgVec;
 
 
             // Outputting the results
@@ -701,7 +701,7 @@ namespace JALDANIA
 
             if (N <= 0) { throw new DivideByZeroException("N = 0"); }
             // Same Wald form as Fgc, using the precomputed inverse of R*Cov*R'.
-            Matrix<double> Fval = (R * (Matrix<double>)temp_a1).Transpose() * inside * (R * (Matrix<double>)temp_a1) / N;
+            Matrix<double> Fval = (R * temp_a1).Transpose() * inside * (R * temp_a1) / N;
 
             return Fval[0, 0];
         }
@@ -768,7 +768,7 @@ namespace JALDANIA
             if(N <= 0) { throw new DivideByZeroException("N = 0"); }
             
 
-            Matrix<double> Fvals = (R* (Matrix<double>)temp_a).Transpose() * (R * vcovend * R.Transpose()).Inverse() * R * (Matrix<double>)temp_a / N;
+            Matrix<double> Fvals = (R* temp_a).Transpose() * (R * vcovend * R.Transpose()).Inverse() * R * temp_a / N;
 
             return Fvals[0, 0];
         }

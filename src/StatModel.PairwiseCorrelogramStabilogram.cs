@@ -238,7 +238,7 @@ namespace JALDANIA
                 {
                     _cov = _cov + (input[j] - average) * (input[k] - average);
                 }
-                acf[i] = (1.0 /(double) data_length) * (_cov);
+                acf[i] = (1.0 / data_length) * (_cov);
             }
                     return acf;
         }

@@ -353,7 +353,7 @@ namespace JALDANIA
             Bcoef = temp_data.Transpose().Multiply(temp_data).Inverse().Multiply(temp_data.Transpose()).Multiply(zt_yp);
             residual = zt_yp.Subtract(temp_data.Multiply(Bcoef));
             fitted = zt_yp - residual;
-            sigma_u = residual.TransposeThisAndMultiply(residual) / (double)(nobs - p - datamat_ncol);
+            sigma_u = residual.TransposeThisAndMultiply(residual) / (nobs - p - datamat_ncol);
             
             Matrix<double>[] acoef = new Matrix<double>[p];
             for (int i = 0; i < p; i++)

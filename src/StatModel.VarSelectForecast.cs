@@ -107,7 +107,7 @@ for (int p = 0; p<lagmax; p++)
     int sic = i + ee + ss;
     // The divisor is the sample size, not the degrees of freedom, as these likelihood-based
     // criteria require.
-    Matrix<double> sigma = resid.TransposeThisAndMultiply(resid).Divide((double)(tt - lagmax));
+    Matrix<double> sigma = resid.TransposeThisAndMultiply(resid).Divide(tt - lagmax);
     // A zero determinant is floored at machine epsilon so that Math.Log stays finite. A negative
     // determinant is not caught.
     double det = sigma.Determinant() == 0 ? 2.2204e-16 : sigma.Determinant();

@@ -94,22 +94,22 @@ namespace JALDANIA
             // errors.
             var SErr = (X.Transpose() * X).Inverse() * MSR;
             var VarB = SErr.Diagonal();
-            double MSH = SSH / (double)(Ky - 1);
+            double MSH = SSH / (Ky - 1);
             if (Const == 0)
             {
-                MSH = SSH / (double)(Ky);
+                MSH = SSH / Ky;
             }//define MSH for no const case
             double FStat = MSH / MSR;  //F value of overall significance
             // Adjusted R² uses Kx regressors, plus the intercept when Const == 1, in its degrees
             // of freedom.
-            double R2 = 1 - (1 - F) * (double)(Nx - 1) / (double)(Nx - Kx - 1);
+            double R2 = 1 - (1 - F) * (Nx - 1) / (Nx - Kx - 1);
             if (Const == 0)
             {
-                R2 = 1 - (1 - F) * (double)Nx / (double)(Nx - Kx);
+                R2 = 1 - (1 - F) * Nx / (Nx - Kx);
             }
             // Confidence bounds use a t quantile with the residual Nx - Ky degrees of freedom, as
             // the p-values below do.
-            double ts = StudentT.InvCDF(0, 1, (double)(Nx - Ky), 1 - alpha / 2);//std t stat
+            double ts = StudentT.InvCDF(0, 1, Nx - Ky, 1 - alpha / 2);//std t stat
 
             double[] Bse = new double[Ky];
             double[] Bt = new double[Ky];
@@ -128,7 +128,7 @@ namespace JALDANIA
             // res[3..5] are degrees of freedom and res[6..8] the matching mean squares.
             res[3] = Kx; res[4] = Nx - Ky; res[5] = Nx - Ky + Kx;
             res[6] = res[0] / res[3]; res[7] = res[1] / res[4]; res[8] = res[2] / res[5];
-            res[9] = (double)(Nx);
+            res[9] = Nx;
             res[10] = FStat;
             res[11] = 1 - FisherSnedecor.CDF(res[3], res[4], FStat);
             res[12] = F; res[13] = R2; res[14] = SE;
@@ -320,7 +320,7 @@ namespace JALDANIA
 
             Vector<double> h = new DenseVector(n);
             y = new DenseVector(N);
-            h = (h + (double)1) / (double)n;
+            h = (h + 1) / n;
             for (int i = 0; i < N; i++)
             {
                 y[i] = x.SubVector(i, n) * h;
