@@ -306,13 +306,6 @@ namespace JALDANIA
 
         }
 
-        private Func<int, double> ae;
-
-        private double ai(int i)
-        {
-            return i + 1;
-        }
-
         public Vector<double> multiPTTest(Matrix<double> resid, int lagsPt, int p, string type)
         {
             int K = resid.ColumnCount;
@@ -337,13 +330,9 @@ namespace JALDANIA
                 // ecTemp => trace((t(ecichTemp) %*% rescTemp %*% ecichTemp %*% rescTemp))
             }
 
-            if (ae == null)
-            {
-                ae = new Func<int, double>(ai);
-            }
-            // The ae field supplies the divisor offsets for the adjusted statistic and is filled
-            // lazily from ai on first use. Each lag's term is divided by T minus that value.
-            var m_Num = Vector<double>.Build.Dense(lagsPt, ae);
+            // The divisor offsets for the adjusted statistic are the lags 1 to lagsPt. Each lag's
+            // term is divided by T minus its lag.
+            var m_Num = Vector<double>.Build.Dense(lagsPt, i => i + 1);
             var m_Num2 = T - m_Num;
             var sebarTemp = se.PointwiseDivide(m_Num2); // se/(T-m1tdsTemp)
 
