@@ -452,25 +452,25 @@ namespace JALDANIA
                 {
                     DenseMatrix tempx = x1;
 
-                    int temp_a = 0;
-                    if (type == "constant" || type == "trend") { temp_a = 1; }
-                    else if (type == "both") { temp_a = 2; }
+                    int type_ncol = 0;
+                    if (type == "constant" || type == "trend") { type_ncol = 1; }
+                    else if (type == "both") { type_ncol = 2; }
 
-                    int temp_b = 0;
-                    if (exogen != null) { temp_b = exogen.ColumnCount; }
+                    int nExogen = 0;
+                    if (exogen != null) { nExogen = exogen.ColumnCount; }
 
-                    int temp_c = 0;
-                    if (seasonal != 1) { temp_c = seasonal - 1; }
+                    int nseasonVars = 0;
+                    if (seasonal != 1) { nseasonVars = seasonal - 1; }
 
                     // Parameters per equation: p*K lag terms, 1 or 2 deterministic terms, the
                     // exogenous columns and seasonal-1 dummies. For example, p=2, K=3, "both" and
                     // seasonal=4 give 6+2+0+3=11.
-                    int temp_d = p * K + temp_a + temp_b + temp_c;
+                    int datamat_ncol = p * K + type_ncol + nExogen + nseasonVars;
 
                     boot_p = 0.0;
                     for (i = 0; i < boot_runs; i++)
                     {
-                        double temp_val = boot_fn2(preds, ress, tempx, vcov, vcov_fn, Rmat, N, temp_d, i, 1.0);
+                        double temp_val = boot_fn2(preds, ress, tempx, vcov, vcov_fn, Rmat, N, datamat_ncol, i, 1.0);
                         if (temp_val > Fgc[0, 0])
                         {
                             boot_p = boot_p + 1.0;

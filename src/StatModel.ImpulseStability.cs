@@ -305,12 +305,12 @@ namespace JALDANIA
                                         out Matrix<double> processScoreCUSUM, out Matrix<double> processScoreMOSUM)
         {
 
-            int NumberRow = datamat.ColumnCount;
+            int NumberColumn = datamat.ColumnCount;
             int n = dynamic ? obs - 1 : obs;
             // The first K columns of datamat are the dependent variables, and the rest are
             // regressors shared by all K.
             Matrix<double> y = datamat.SubMatrix(0, obs, 0, K);
-            Matrix<double> x = datamat.SubMatrix(0, obs, K, NumberRow - K);
+            Matrix<double> x = datamat.SubMatrix(0, obs, K, NumberColumn - K);
             // kcol counts the regressors of Xdata: the columns of x, plus the lagged dependent in
             // the dynamic form.
             int kcol = dynamic ? x.ColumnCount + 1 : x.ColumnCount;

@@ -497,16 +497,16 @@ namespace JALDANIA
 
             // backsample is not used below.
             int backsample = (int)Math.Round((double)data.RowCount / periods);
-            Matrix<double> residual1;
-            Matrix<double> B1;
-            Matrix<double> resid1;
-            Matrix<double> resid2;
-            Matrix<double> fitted1;
-            Matrix<double>[] A1;
+            Matrix<double> sigmau0;
+            Matrix<double> datamat0;
+            Matrix<double> Bcoef0;
+            Matrix<double> residual0;
+            Matrix<double> fitted0;
+            Matrix<double>[] Acoef0;
 
 
             // This unrestricted fit supplies the residuals used for the baseline rss0.
-            VAR(data, p, starter, out B1, out A1, out resid1, out residual1, out resid2, out fitted1, type, seasonal, exogen);
+            VAR(data, p, starter, out datamat0, out Acoef0, out Bcoef0, out sigmau0, out residual0, out fitted0, type, seasonal, exogen);
             Matrix<double> datamat;
             Matrix<double>[] Acoef;
             Matrix<double> Bcoef;
@@ -522,9 +522,9 @@ namespace JALDANIA
             for (int i = 0; i < data.ColumnCount; i++)
             {
                 double rss0 = 0;
-                for (int j = 0; j < resid2.RowCount; j++)
+                for (int j = 0; j < residual0.RowCount; j++)
                 {
-                    rss0 = rss0 + resid2[j, i] * resid2[j, i];
+                    rss0 = rss0 + residual0[j, i] * residual0[j, i];
                 }
                 double rss1 = 0;
                 for (int j = 0; j < residual.RowCount; j++)

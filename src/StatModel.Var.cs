@@ -522,11 +522,11 @@ namespace JALDANIA
                 
                 // Refit on the simulated path with the same specification.
                 VAR(y_save, p, starter, out d_datamat, out dum_acoef, out dum_Bcoef, out dum_sigmau, out dum_residual, out dum_fitted, type, frequency, exogen);
-                Matrix<double>[] dum_fcast = irf_VAR(y_save, nstep, ortho, cumulative, dum_acoef, p, dum_sigmau);
+                Matrix<double>[] dum_irf = irf_VAR(y_save, nstep, ortho, cumulative, dum_acoef, p, dum_sigmau);
                 
                 for (int j = 0; j < ncol; j++)
                 {
-                    IR_store[i, j] = dum_fcast[j];
+                    IR_store[i, j] = dum_irf[j];
                 }
                 
                 // Reset to the starting values for the next run.
@@ -534,8 +534,8 @@ namespace JALDANIA
             }
             
             // With ci = 0.05, the 2.5% and 97.5% quantiles across runs.
-            double a_upper = ci / 2;
-            double a_lower = 1 - ci / 2;
+            double a_lower = ci / 2;
+            double a_upper = 1 - ci / 2;
             
             Lower = new Matrix<double>[ncol];
             Upper = new Matrix<double>[ncol];
@@ -562,8 +562,8 @@ namespace JALDANIA
                                 temp[m] = IR_store[m, i][j, k];
                             }
                             
-                            Lower[i][j, k] = Statistics.Quantile(temp, a_upper);
-                            Upper[i][j, k] = Statistics.Quantile(temp, a_lower);
+                            Lower[i][j, k] = Statistics.Quantile(temp, a_lower);
+                            Upper[i][j, k] = Statistics.Quantile(temp, a_upper);
                         }
                     }
                 }

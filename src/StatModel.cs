@@ -83,8 +83,8 @@ namespace JALDANIA
                 SSH = Rhat * Rhat;
                 SST = SSR + SSH;
             }
-            // F holds the plain R², the explained share of SST.
-            double F = SSH / SST;
+            // The plain R², the explained share of SST.
+            double R2 = SSH / SST;
             //
             //－－－－－－－－－－－－－－－－－－－－－－－－－残差の計算と検定－－－－－－－－－－－－－－－－－－－－－－－
             //
@@ -102,10 +102,10 @@ namespace JALDANIA
             double FStat = MSH / MSR;  //F value of overall significance
             // Adjusted R² uses Kx regressors, plus the intercept when Const == 1, in its degrees
             // of freedom.
-            double R2 = 1 - (1 - F) * (Nx - 1) / (Nx - Kx - 1);
+            double AdjR2 = 1 - (1 - R2) * (Nx - 1) / (Nx - Kx - 1);
             if (Const == 0)
             {
-                R2 = 1 - (1 - F) * Nx / (Nx - Kx);
+                AdjR2 = 1 - (1 - R2) * Nx / (Nx - Kx);
             }
             // Confidence bounds use a t quantile with the residual Nx - Ky degrees of freedom, as
             // the p-values below do.
@@ -131,7 +131,7 @@ namespace JALDANIA
             res[9] = Nx;
             res[10] = FStat;
             res[11] = 1 - FisherSnedecor.CDF(res[3], res[4], FStat);
-            res[12] = F; res[13] = R2; res[14] = SE;
+            res[12] = R2; res[13] = AdjR2; res[14] = SE;
             //create individual element of output
             for (int i = 0; i < Ky; i++)
             {
