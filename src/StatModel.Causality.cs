@@ -19,14 +19,9 @@ namespace JALDANIA
         /// </summary>
         private Matrix<double>[] Psivarest(Matrix<double> acoef, int nstep, int p, Matrix<double> sigma_u)
         {
-            int K = acoef.ColumnCount;
-            var builder = Matrix<double>.Build;
-
             Matrix<double>[] phi = Phivarest(acoef, nstep, p);
 
             Matrix<double>[] psi_results = new Matrix<double>[nstep + 1];
-
-            double detsigma = sigma_u.Determinant();
 
             // Use the 'Cholesky' method to get the lower triangle form of the matrix sigma_u
             var chol = sigma_u.Cholesky();
@@ -118,11 +113,6 @@ namespace JALDANIA
 
             Matrix<double> phi = identity.Stack(A);
             Matrix<double> iphi = A.Stack(identity);
-
-            /* The SubMatrix is used to pick the first (ncol, ncol) length of the coefficient matrix
-             * in which this is used in combination with the row index 
-             */
-            Matrix<double> ABasic = acoef.SubMatrix(0, ncols, 0, ncols);
 
             if (nstep > 1)
             {
@@ -283,9 +273,6 @@ namespace JALDANIA
             int Retot = 0;
 
 
-            K0 = 0;
-            k = 0;
-
             // Walks Amatfull in the same column-major order as est0, so each index in Rind
             // addresses the matching element of est0.
             for (k = 0; k < c; k++)
@@ -344,7 +331,6 @@ namespace JALDANIA
             {
                 int[] ms3 = new int[Bns * p];
                 int a = 0;
-                i = 0;
                 for (i = 0; i < Bns; i++) { for (K0 = 0; K0 < p; K0++) { ms3[a] = cause[i] + K0 * K; a++; } }
                 Array.Sort(ms3);
 
@@ -397,7 +383,6 @@ namespace JALDANIA
 
                     var Xtl = new DenseMatrix(x1.RowCount, k);
                     int kk = 0;
-                    var Ztl = new DenseMatrix(x1.RowCount, 1);
 
                     for (K0 = 0; K0 < ind_t.ColumnCount; K0++)
                     {
@@ -427,9 +412,7 @@ namespace JALDANIA
 
                 if (vcov == null && vcov_fn == null)
                 {
-                    DenseMatrix tempx = x1;
-
-                    Matrix<double> left_ind = tempx.Transpose() * tempx;
+                    Matrix<double> left_ind = x1.Transpose() * x1;
                     Matrix<double> right_inv = (Rmat * varcov * Rmat.Transpose()).Inverse();
 
                     boot_p = 0.0;
@@ -439,7 +422,7 @@ namespace JALDANIA
                         // Each run redraws the regressands from the restricted fit and recomputes
                         // the statistic. boot_p is the share of runs whose statistic exceeds the
                         // observed Fgc.
-                        double temp_val = boot_fn1(preds, ress, tempx, left_ind, Rmat, right_inv, N, i, 1.0);
+                        double temp_val = boot_fn1(preds, ress, x1, left_ind, Rmat, right_inv, N, i, 1.0);
                         if (temp_val > Fgc[0, 0])
                         {
                             boot_p = boot_p + 1.0;
@@ -450,8 +433,6 @@ namespace JALDANIA
                 }
                 else
                 {
-                    DenseMatrix tempx = x1;
-
                     int type_ncol = 0;
                     if (type == "constant" || type == "trend") { type_ncol = 1; }
                     else if (type == "both") { type_ncol = 2; }
@@ -470,7 +451,7 @@ namespace JALDANIA
                     boot_p = 0.0;
                     for (i = 0; i < boot_runs; i++)
                     {
-                        double temp_val = boot_fn2(preds, ress, tempx, vcov, vcov_fn, Rmat, N, datamat_ncol, i, 1.0);
+                        double temp_val = boot_fn2(preds, ress, x1, vcov, vcov_fn, Rmat, N, datamat_ncol, i, 1.0);
                         if (temp_val > Fgc[0, 0])
                         {
                             boot_p = boot_p + 1.0;
@@ -545,7 +526,6 @@ namespace JALDANIA
             var OmgIndxv = new int[OmgIndx.RowCount * OmgIndx.ColumnCount];
             k = 0;
 
-            i = 0;
             int m0;
             // Finds the vech position of each cause/non-cause covariance by its row and column in
             // Omg, so N counts one match for each.
@@ -713,7 +693,7 @@ namespace JALDANIA
             Normal.Samples(new MersenneTwister(RandomSeed.Robust() + index, true), random_normal_vars, 0.0, s);
 
             Matrix<double> Zb;
-            Matrix<double> vcovend; ;
+            Matrix<double> vcovend;
             // vcov_fn, when given, receives the regressors and the bootstrap regressands, and
             // returns the coefficient covariance for that sample.
             if (vcov == null && vcov_fn != null)

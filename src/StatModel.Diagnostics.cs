@@ -14,7 +14,6 @@ namespace JALDANIA
         {
             // symmetric matrix D = P-1AP
             var evd = matrix.Evd();
-            var eigenValues = evd.EigenValues;
             var P = evd.EigenVectors;
             var D = evd.D;
             for (int i = 0; i < D.ColumnCount; i++)
@@ -711,54 +710,45 @@ namespace JALDANIA
 
         public void BlockGrangerAll(Matrix<double> Y, int[] vcol, int p, int starter, string type, out double Stat, out int df, out double p_value, int seasonal = 1, Matrix<double> exogen = null)
         {
-            int T = Y.RowCount;
-            int K = Y.ColumnCount;
-            int i = vcol.Length;
-            int T1 = T - p;
+            Matrix<double> Z1;
+            Matrix<double> Z2;
+            Matrix<double> Y_new;
+            // R lines :: Z2 <- Y[ ,-vcol, drop=FALSE]  Z1 <- Y[ ,vcol, drop=FALSE] <<< removed (drop = False) because matrix as vector is defined TRUE as default
+            BlockGroup(Y, vcol, out Z1, out Z2, out Y_new);
 
-            // Number of deterministic columns: 1 for constant or trend, 2 for both, 0 otherwise.
-            // This sets the sizes of the preallocated matrices below.
-            int temp21 = type == "constant" ? 1 : type == "trend" ? 1 : type == "both" ? 2 : 0;
+            Matrix<double> datamat;
+            Matrix<double>[] Acoef;
+            Matrix<double> Bcoef;
+            Matrix<double> sigma_u;
+            Matrix<double> residual;
+            Matrix<double> fitted;
 
-            Matrix<double> temp1 = new DenseMatrix(T, i);
-            Matrix<double> temp2 = new DenseMatrix(T, K - i);
-            Matrix<double> temp3 = new DenseMatrix(T, K);
-            // R lines :: temp2 <- Y[ ,-vcol, drop=FALSE]  temp1 <- Y[ ,vcol, drop=FALSE] <<< removed (drop = False) because matrix as vector is defined TRUE as default
-            BlockGroup(Y, vcol, out temp1, out temp2, out temp3);
+            VAR(Y_new, p, starter, out datamat, out Acoef, out Bcoef, out sigma_u, out residual, out fitted, type, seasonal, exogen);
 
-            Matrix<double> YY = new DenseMatrix(T1, K * (p + 1) + temp21);
-            Matrix<double>[] Yys = new Matrix<double>[p]; // for R code : Yys = list(NULL)
-            Matrix<double> ll = new DenseMatrix(K, K * p + temp21);
-            Matrix<double> l = new DenseMatrix(K, K);
-            Matrix<double> res1 = new DenseMatrix(T1, K);
-            Matrix<double> yhat1 = new DenseMatrix(T1, K);
-
-            VAR(temp3, p, starter, out YY, out Yys, out ll, out l, out res1, out yhat1, type, seasonal, exogen);
-
-            Matrix<double> YY1 = new DenseMatrix(T1, i * (p + 1) + temp21);
-            Matrix<double>[] Yys1 = new Matrix<double>[p];
-            Matrix<double> ll1 = new DenseMatrix(i, i * p + temp21);
-            Matrix<double> l1 = new DenseMatrix(i, i);
-            Matrix<double> resE = new DenseMatrix(T1, i);
-            Matrix<double> yhat = new DenseMatrix(T1, i);
+            Matrix<double> Z1datamat;
+            Matrix<double>[] Z1Acoef;
+            Matrix<double> Z1Bcoef;
+            Matrix<double> Z1sigma_u;
+            Matrix<double> Z1residual;
+            Matrix<double> Z1fitted;
 
             // The restricted VAR uses only the vcol block, and its residuals feed the block
             // test against the full model.
-            VAR(temp1, p, starter, out YY1, out Yys1, out ll1, out l1, out resE, out yhat, type, seasonal, exogen);
+            VAR(Z1, p, starter, out Z1datamat, out Z1Acoef, out Z1Bcoef, out Z1sigma_u, out Z1residual, out Z1fitted, type, seasonal, exogen);
 
-            Block_Granger(temp3, temp1, temp2, YY, YY1, resE, out Stat, out df, out p_value, l, p, starter, seasonal, exogen);
+            Block_Granger(Y_new, Z1, Z2, datamat, Z1datamat, Z1residual, out Stat, out df, out p_value, sigma_u, p, starter, seasonal, exogen);
         }
 
-        private void BlockGroup(Matrix<double> Y, int[] vcol, out Matrix<double> temp1, out Matrix<double> temp2, out Matrix<double> temp3)
+        private void BlockGroup(Matrix<double> Y, int[] vcol, out Matrix<double> Z1, out Matrix<double> Z2, out Matrix<double> Y_new)
         {
             int T = Y.RowCount;
             int K = Y.ColumnCount;
-            temp1 = new DenseMatrix(T, vcol.Length);
-            temp2 = new DenseMatrix(T, K - vcol.Length);
+            Z1 = new DenseMatrix(T, vcol.Length);
+            Z2 = new DenseMatrix(T, K - vcol.Length);
 
             for (int i = 0; i < vcol.Length; i++)
             {
-                temp1.SetColumn(i, Y.Column(vcol[i]));
+                Z1.SetColumn(i, Y.Column(vcol[i]));
             }
 
             int j = 0;
@@ -766,11 +756,11 @@ namespace JALDANIA
             {
                 if (!vcol.Contains(i))
                 {
-                    temp2.SetColumn(j, Y.Column(i));
+                    Z2.SetColumn(j, Y.Column(i));
                     j++;
                 }
             }
-            temp3 = temp1.Append(temp2);
+            Y_new = Z1.Append(Z2);
         }
     }
         

@@ -19,7 +19,6 @@ namespace JALDANIA
                                     bool ortho = true, bool cumulative = false, bool boot = true)
 
         {
-            int rows = y.RowCount;
             int cols = y.ColumnCount;
 
             IRcoef = new Matrix<double>[cols];
@@ -90,8 +89,7 @@ namespace JALDANIA
 
             Matrix<double>[,] irs = new Matrix<double>[runs, NumberColumn];
 
-            Matrix<double> y = new MathNet.Numerics.LinearAlgebra.Double.DenseMatrix(p, NumberColumn);
-            y = x.SubMatrix(0, p, 0, NumberColumn);
+            Matrix<double> y = x.SubMatrix(0, p, 0, NumberColumn);
 
             
             // Drops the first NumberColumn columns of datamat. Starting at column p *
@@ -157,31 +155,21 @@ namespace JALDANIA
 
                 }
 
-                // Column count of the refit's deterministic part: 1 for a constant or a trend, 2
-                // for both, 0 otherwise.
-                int NbParamCol = 0;
-                if (type == "constant")
-                    NbParamCol = 1;
-                else if (type == "trend")
-                    NbParamCol = 1;
-                else if (type == "both")
-                    NbParamCol = 2;
-
-                Matrix<double> IntceptV = new MathNet.Numerics.LinearAlgebra.Double.DenseMatrix(obs, NumberColumn * (p + 1) + NbParamCol);
-                Matrix<double>[] b = new Matrix<double>[p];
-                Matrix<double> c = new MathNet.Numerics.LinearAlgebra.Double.DenseMatrix(NumberColumn, NumberColumn * p + NbParamCol);
-                Matrix<double> d = new MathNet.Numerics.LinearAlgebra.Double.DenseMatrix(NumberColumn, NumberColumn);
+                Matrix<double> datamatSim;
+                Matrix<double>[] AcoefSim;
+                Matrix<double> BcoefSim;
+                Matrix<double> sigmaSim;
                 
-                Matrix<double> e = new MathNet.Numerics.LinearAlgebra.Double.DenseMatrix(obs, NumberColumn);
-                Matrix<double> f = new MathNet.Numerics.LinearAlgebra.Double.DenseMatrix(obs, NumberColumn);
+                Matrix<double> residualSim;
+                Matrix<double> fittedSim;
 
 
-                // Refits on the simulated series, which has p + obs rows. c gives the coefficients
-                // and d the residual covariance used by the responses.
+                // Refits on the simulated series, which has p + obs rows. BcoefSim gives the
+                // coefficients and sigmaSim the residual covariance used by the responses.
                 VAR
                    (y, p, starter,
 
-                    out IntceptV, out b, out c, out d, out e, out f,
+                    out datamatSim, out AcoefSim, out BcoefSim, out sigmaSim, out residualSim, out fittedSim,
 
                     type,
                     seasonal: 1,
@@ -189,7 +177,7 @@ namespace JALDANIA
 
 
 
-                Matrix<double>[] irsample_t = irf_Fun(y, nstep, ortho, cumulative, c.Transpose(), p, d);
+                Matrix<double>[] irsample_t = irf_Fun(y, nstep, ortho, cumulative, BcoefSim.Transpose(), p, sigmaSim);
 
 
 
@@ -242,7 +230,7 @@ namespace JALDANIA
         Matrix<double>[] irf_Fun(Matrix<double> x, int nstep, bool ortho, bool cumulative, Matrix<double> acoef, int p, Matrix<double> sigma_u)
         {
 
-            Matrix<double>[] phi = new Matrix<double>[nstep + 1];
+            Matrix<double>[] phi;
             if (ortho == true)
             {
                 // With ortho true, Psivarest receives sigma_u, so the shocks follow that
@@ -319,7 +307,7 @@ namespace JALDANIA
 
             processOLSCUSUM = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(n + 1, K);
 
-            MathNet.Numerics.LinearAlgebra.Vector<double> pca_process1 = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(n + 1);
+            MathNet.Numerics.LinearAlgebra.Vector<double> pca_process1;
 
             // Window length for the moving tests. For example, n = 100 and h = 0.15 give m = 15,
             // so the MOSUM output has 86 rows.
@@ -328,20 +316,18 @@ namespace JALDANIA
 
             processOLSMOSUM = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(n - m + 1, K);
 
-            MathNet.Numerics.LinearAlgebra.Vector<double> pca_process2 = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(n - m + 1);
+            MathNet.Numerics.LinearAlgebra.Vector<double> pca_process2;
 
             processRE = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(n - kcol + 2, K);
 
-            MathNet.Numerics.LinearAlgebra.Vector<double> pca_process3 = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(n - m );
+            MathNet.Numerics.LinearAlgebra.Vector<double> pca_process3;
 
             processME = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(n - m , K);
-            MathNet.Numerics.LinearAlgebra.Vector<double> pca_process4 = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(n - m);
+            MathNet.Numerics.LinearAlgebra.Vector<double> pca_process4;
 
             processScoreCUSUM = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(n + 1, K * (kcol + 1));
-            MathNet.Numerics.LinearAlgebra.Vector<double> PCA_process7 = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(n + 1);
 
             processScoreMOSUM = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(n - m + 1, K * (kcol + 1));
-            MathNet.Numerics.LinearAlgebra.Vector<double> PCA_process9 = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(n + 1);
 
             for (int i = 0; i < K; i++)
             {
@@ -447,8 +433,6 @@ namespace JALDANIA
 
             Vector<double> resid = ydataV.Subtract(Xdata.Multiply(regcoeff));
 
-            int r = Xdata.Rank();
-
             // Degrees of freedom are rows minus regressors. With no spare rows this is zero or
             // negative, and omega is not finite.
             int d = Xdata.RowCount - Xdata.ColumnCount;
@@ -466,8 +450,6 @@ namespace JALDANIA
             // For example, omega = 2 and n = 100 divide every partial sum by 20.
             Vector<double> testvalue = diresu / (omega * Math.Sqrt(n));
 
-            index++;
-        
             Vector<double> fit = pava(testvalue);
 
             return fit;
@@ -487,8 +469,6 @@ namespace JALDANIA
             Vector<double> regcoeff = Xdata.QR(MathNet.Numerics.LinearAlgebra.Factorization.QRMethod.Thin).Solve(ydataV);
 
             Vector<double> resid = ydataV.Subtract(Xdata.Multiply(regcoeff));
-
-            int r = Xdata.Rank();
 
             int d = Xdata.RowCount - Xdata.ColumnCount;
             Matrix<double> temp1 = resid.ToRowMatrix().Multiply(resid.ToColumnMatrix());
@@ -536,7 +516,6 @@ namespace JALDANIA
 
 
             Vector<double> resid = ydataV.Subtract(Xdata.Multiply(regcoeff));
-            int r = Xdata.Rank();
             int d = Xdata.RowCount - Xdata.ColumnCount;
 
             Matrix<double> temp1 = resid.ToRowMatrix().Multiply(resid.ToColumnMatrix());
@@ -549,9 +528,6 @@ namespace JALDANIA
 
             int m = (int)Math.Round(n * h);
 
-
-
-            Matrix<double> CusumMatrix = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(k, n - m + 1);
 
 
             Matrix<double> Rcal = Xdata.Transpose().Multiply(Xdata);
@@ -639,8 +615,6 @@ namespace JALDANIA
 
             Vector<double> resid = ydataV.Subtract(Xdata.Multiply(regcoeff));
 
-            int r = Xdata.Rank();
-
             int d = Xdata.RowCount - Xdata.ColumnCount;
 
             Matrix<double> temp1 = resid.ToRowMatrix().Multiply(resid.ToColumnMatrix());
@@ -649,8 +623,6 @@ namespace JALDANIA
 
 
 
-
-            Matrix<double> CusumMatrix = MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.Dense(k, n - k + 1);
 
             Matrix<double> Rcal = Xdata.Transpose().Multiply(Xdata);
 
@@ -742,9 +714,6 @@ namespace JALDANIA
 
             Vector<double> resid = ydataV.Subtract(Xdata.Multiply(regcoeff));
 
-            int r = Xdata.Rank();
-            int d = Xdata.RowCount - Xdata.ColumnCount;
-
             int m = (int)Math.Round(n * h);
 
             Matrix<double> temp1 = resid.ToRowMatrix().Multiply(resid.ToColumnMatrix());
@@ -753,9 +722,6 @@ namespace JALDANIA
             // zero.
             Matrix<double> temp2 = temp1 / n;
             double sigsq = temp2[0, 0];
-
-
-            int k = Xdata.ColumnCount;
 
             Matrix<double> ydataV2 = resid.ToColumnMatrix();
 
@@ -792,10 +758,6 @@ namespace JALDANIA
             Matrix<double> mRoot = chol2inv(V_Root);
 
             Matrix<double> cusumM = (mRoot).Transpose().Multiply(tranV2.Transpose()).Transpose();
-            double details = Math.Sqrt((temp1[0, 0] * n) / d);
-
-
-            index++;
 
             return cusumM;
 
@@ -815,16 +777,10 @@ namespace JALDANIA
 
             Vector<double> resid = ydataV.Subtract(Xdata.Multiply(regcoeff));
 
-            int r = Xdata.Rank();
-            int d = Xdata.RowCount - Xdata.ColumnCount;
-
             Matrix<double> temp1 = resid.ToRowMatrix().Multiply(resid.ToColumnMatrix());
 
             Matrix<double> temp2 = temp1 / n;
             double sigsq = temp2[0, 0];
-
-
-            int k = Xdata.ColumnCount;
 
             Matrix<double> ydataV2 = resid.ToColumnMatrix();
 
@@ -852,9 +808,6 @@ namespace JALDANIA
             Matrix<double> mRoot = chol2inv(V_Root);
 
             Matrix<double> cusumS = (mRoot).Transpose().Multiply(Score_MCUSUM.Transpose()).Transpose();
-
-
-            index++;
 
             return cusumS;
 

@@ -277,8 +277,6 @@ namespace JALDANIA
             //select first lag acf to lag n+1
             Matrix<double> acfLags = xx.SubMatrix(1, maxLag, 0, 1);
 
-            temp2 = MathNet.Numerics.LinearAlgebra.Double.DenseMatrix.Create(maxLag, 1, 0);
-
             //create empty matrix 
             temp = MathNet.Numerics.LinearAlgebra.Double.DenseMatrix.Create(maxLag, maxLag, 0);
             int res;
@@ -458,13 +456,11 @@ namespace JALDANIA
             residual = Y.Subtract(Z.Multiply(Bcoef));
             fitted = Y - residual;
             sigma_u = (residual.TransposeThisAndMultiply(residual)) / (a - p - K);
-            Matrix<double>[] B_hat_k = new Matrix<double>[p];
-            Acoef = B_hat_k;
+            Acoef = new Matrix<double>[p];
             Bcoef = Bcoef.Transpose();
         }
         public void stabilogram_test_fn(out double[] Fstatistic, out double[] pval, out int[] df1, out int[] df2, Matrix<double> data, int periods, int k, int p, int starter, string type, int seasonal, Matrix<double> exogen = null)
         {
-            int N = data.RowCount;//Nrow(data)
             int Kvar = data.ColumnCount;//ncol(data);
 
             int impr = 0;
@@ -495,8 +491,6 @@ namespace JALDANIA
 
             int K = (p * Kvar) + Det + impr + Ds;
 
-            // backsample is not used below.
-            int backsample = (int)Math.Round((double)data.RowCount / periods);
             Matrix<double> sigmau0;
             Matrix<double> datamat0;
             Matrix<double> Bcoef0;

@@ -203,11 +203,10 @@ namespace JALDANIA
                 temp_data = temp_data.Append(exo_in);
             }
             
-            Matrix<double> zt_y = zt_yp.Clone();
             // OLS through the normal equations; a singular cross-product matrix, for example from
             // collinear deterministic terms, makes Inverse fail or give non-finite values.
             Matrix<double> b = temp_data.Transpose().Multiply(temp_data).Inverse().Multiply(temp_data.Transpose()).Multiply(zt_yp);
-            zt_y = zt_yp.Subtract(temp_data.Multiply(b));
+            Matrix<double> zt_y = zt_yp.Subtract(temp_data.Multiply(b));
             
             // Divisor is the residual degrees of freedom; it must be positive.
             Matrix<double> sigma_u = zt_y.TransposeThisAndMultiply(zt_y) / (T - p - datamat_ncol);
@@ -218,9 +217,8 @@ namespace JALDANIA
                 acoef[i] = b.SubMatrix(i * col, col, 0, col).Transpose();
             }
             
-            Matrix<double>[] a_coef = acoef;
             // Forecast error covariances, one per horizon, taken from the lag coefficients only.
-            Matrix<double>[] sigma = Fecov_VAR(a_coef, sigma_u, outofsample);
+            Matrix<double>[] sigma = Fecov_VAR(acoef, sigma_u, outofsample);
             
             Matrix<double> FC_VAR_2SIGMA = builder.Dense(outofsample, col);
             for (int i = 0; i < outofsample; i++)
@@ -393,7 +391,6 @@ namespace JALDANIA
             bool cumulative = false,
             bool boot = true)
         {
-            int nobs = y.RowCount;
             int ncol = y.ColumnCount;
             
             IRcoef = new Matrix<double>[ncol];
@@ -458,8 +455,7 @@ namespace JALDANIA
             Matrix<double>[,] IR_store = new Matrix<double>[runs, ncol];
             
             // The first p observations are the fixed starting values of every simulated path.
-            Matrix<double> y_save = new DenseMatrix(p, ncol);
-            y_save = x.SubMatrix(0, p, 0, ncol);
+            Matrix<double> y_save = x.SubMatrix(0, p, 0, ncol);
             
             Matrix<double> x2 = datamat.SubMatrix(0, startpoint, ncol, datamat.ColumnCount - ncol);
             
@@ -509,16 +505,12 @@ namespace JALDANIA
                     matlag = matlag.SubMatrix(0, 1, 0, p * ncol);
                 }
                 
-                // Only these type strings count here; "constant+trend" counts as 0. The value only
-                // sizes placeholders that VAR overwrites.
-                int deter = (type == "constant") ? 1 : (type == "trend") ? 1 : (type == "both") ? 2 : 0;
-                
-                Matrix<double> d_datamat = new DenseMatrix(startpoint, ncol * (p + 1) + deter);
-                Matrix<double>[] dum_acoef = new Matrix<double>[p];
-                Matrix<double> dum_Bcoef = new DenseMatrix(ncol, ncol * p + deter);
-                Matrix<double> dum_sigmau = new DenseMatrix(ncol, ncol);
-                Matrix<double> dum_residual = new DenseMatrix(startpoint, ncol);
-                Matrix<double> dum_fitted = new DenseMatrix(startpoint, ncol);
+                Matrix<double> d_datamat;
+                Matrix<double>[] dum_acoef;
+                Matrix<double> dum_Bcoef;
+                Matrix<double> dum_sigmau;
+                Matrix<double> dum_residual;
+                Matrix<double> dum_fitted;
                 
                 // Refit on the simulated path with the same specification.
                 VAR(y_save, p, starter, out d_datamat, out dum_acoef, out dum_Bcoef, out dum_sigmau, out dum_residual, out dum_fitted, type, frequency, exogen);
@@ -579,7 +571,7 @@ namespace JALDANIA
             int p,
             Matrix<double> sigma_u)
         {
-            Matrix<double>[] dum_Phi = new Matrix<double>[nstep + 1];
+            Matrix<double>[] dum_Phi;
             
             if (ortho)
             {
@@ -647,33 +639,17 @@ namespace JALDANIA
             Matrix<double> exog,
             Matrix<double> exogForecast)
         {
-            int nobs = y.RowCount;
             int ncol = y.ColumnCount;
             
-            int deter = (type == "constant") ? 1 : (type == "trend") ? 1 : (type == "both") ? 2 : 0;
-            int datMatrow = nobs - p;
-            
-            // These sizes are only placeholders; VAR replaces every out value.
-            Matrix<double> dum_dati = new DenseMatrix(datMatrow, ncol * (p + 1) + deter + frequency - 1);
-            if (exog != null)
-            {
-                dum_dati = new DenseMatrix(datMatrow, ncol * (p + 1) + deter + frequency - 1 + exog.ColumnCount);
-            }
-            
-            Matrix<double>[] dum_acoef = new Matrix<double>[p];
-            Matrix<double> dum_Bcoef = new DenseMatrix(ncol, ncol * p + deter + frequency - 1);
-            if (exog != null)
-            {
-                dum_Bcoef = new DenseMatrix(ncol, ncol * p + deter + frequency - 1 + exog.ColumnCount);
-            }
-            
-            Matrix<double> dum_sigmau = new DenseMatrix(ncol, ncol);
-            Matrix<double> dum_residual = new DenseMatrix(datMatrow, ncol);
-            Matrix<double> dum_fitted = new DenseMatrix(datMatrow, ncol);
+            Matrix<double> dum_dati;
+            Matrix<double>[] dum_acoef;
+            Matrix<double> dum_Bcoef;
+            Matrix<double> dum_sigmau;
+            Matrix<double> dum_residual;
+            Matrix<double> dum_fitted;
             
             VAR(y, p, starter, out dum_dati, out dum_acoef, out dum_Bcoef, out dum_sigmau, out dum_residual, out dum_fitted, type, frequency, exog);
             Matrix<double>[] sigma = Fecov_VAR(dum_acoef, dum_sigmau, nForecast);
-            Matrix<double>[] dum_Phi = Phi_varest(dum_acoef, nForecast, p);
             Matrix<double>[] dum_Psi = Psi_varest(dum_acoef, nForecast, p, dum_sigmau);
             
             Matrix<double> dum_impact = new DenseMatrix(nForecast, ncol);
@@ -738,7 +714,6 @@ namespace JALDANIA
             }
             
             var builder = Matrix<double>.Build;
-            var vectorBuilder = Vector<double>.Build;
             
             // Centred identity: each row sums to zero, so the dummies do not duplicate a constant.
             Matrix<double> dum = builder.DenseIdentity(season) - (1.0 / season);

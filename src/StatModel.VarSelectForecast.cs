@@ -65,8 +65,7 @@ if (exogen != null)
 
 
 
-Matrix<double> y = new DenseMatrix(tt - lagmax, M);
-y = Y.SubMatrix(lagmax, tt - lagmax, 0, M);
+Matrix<double> y = Y.SubMatrix(lagmax, tt - lagmax, 0, M);
 Matrix<double> z = new DenseMatrix(tt - lagmax, M * lagmax);
 for (int l = 0; l < lagmax; l++)
 {
@@ -253,7 +252,6 @@ public void VAR_forecast(
         X = X.Append(exogmx);
     }
 
-    VAR_Res = y.Clone();
     Matrix<double> BETA = X.Transpose().Multiply(X).Inverse().Multiply(X.Transpose()).Multiply(y);
     VAR_Res = y.Subtract(X.Multiply(BETA));
     // Unlike in VAR_select, Sigma is divided by the degrees of freedom T - p - d.
@@ -266,9 +264,7 @@ public void VAR_forecast(
         phi[i] = BETA.SubMatrix(i*M, M, 0, M).Transpose();
     }
 
-    Matrix<double>[] phii = phi;
-
-    Matrix<double>[] covMat2 = Fecov_VAR(phii, Sigma, nForecast);
+    Matrix<double>[] covMat2 = Fecov_VAR(phi, Sigma, nForecast);
     yse = Matrix<double>.Build.Dense(nForecast, M);
     for (int i = 0; i < nForecast; i++)
     {
@@ -346,9 +342,6 @@ public void VAR_forecast(
 
 private Matrix<double>[] Psi_varest(Matrix<double>[] acoef, int nstep, int p, Matrix<double> sigma_u)
 {
-    int m = sigma_u.ColumnCount;
-    var builder = Matrix<double>.Build;
-
     Matrix<double>[] phi = Phi_varest(acoef, nstep, p);
 
     Matrix<double>[] psi = new Matrix<double>[nstep + 1];

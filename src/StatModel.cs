@@ -451,7 +451,7 @@ namespace JALDANIA
             {
                 throw new System.ApplicationException(String.Format("data input length should be greater than or equal to the length of filter"));
             }
-            Vector<double> con_sub = new DenseVector(N);
+            Vector<double> con_sub;
             for (int k = 0; k < n + m - 1; k++)
             {
                 full_con[k] = 0;
@@ -645,9 +645,8 @@ namespace JALDANIA
 			int nse = 0;
 			if (season != null) { nse = season.ColumnCount; }
 
-			Matrix<double> Ydep = new DenseMatrix(origT - lagmax, M);
+			Matrix<double> Ydep = Y.SubMatrix(lagmax, origT - lagmax, 0, M);
 			Matrix<double> Yin = new DenseMatrix(origT - lagmax, M * lagmax);
-			Ydep = Y.SubMatrix(lagmax, origT - lagmax, 0, M);
 			for (int i = 0; i < lagmax; i++)
 			{
 				// Block i holds lag i+1; for example with lagmax = 2, block 0 starts at row 1 and
@@ -742,13 +741,13 @@ namespace JALDANIA
 				YconstHelper = YconstHelper.RemoveColumn(1);
 				// The sample trend runs p + 1 ... T and the forecast rows continue with T + 1.
 				YconstHelper.SetSubMatrix(0, T - p, 0, 1, mb.Dense(T - p, 1, (i, j) => p + 1 + i));
-				YforcastHelper = mb.Dense(nForecast, 1, (i, j) => i + T - p + p +1);
+				YforcastHelper = mb.Dense(nForecast, 1, (i, j) => T + 1 + i);
 			}
 			else if (type == "both")
 			{
 				nConst = 2;
 				YconstHelper.SetSubMatrix(0, T - p, 1, 1, mb.Dense(T - p, 1, (i, j) => p + 1 + i));
-				YforcastHelper.SetSubMatrix(0, nForecast, 1, 1, mb.Dense(nForecast, 1, (i, j) => i + T - p + p + 1));
+				YforcastHelper.SetSubMatrix(0, nForecast, 1, 1, mb.Dense(nForecast, 1, (i, j) => T + 1 + i));
 			}
 
 
@@ -781,7 +780,6 @@ namespace JALDANIA
 				Yindep = Yindep.Append(seasonSample);
 			}
 
-			VAR_Res = Ydep.Clone();
 			Matrix<double> VARcoef = Yindep.Transpose().Multiply(Yindep).Inverse().Multiply(Yindep.Transpose()).Multiply(Ydep);
 			VAR_Res = Ydep.Subtract(Yindep.Multiply(VARcoef));
 			// The residual covariance is divided by T - p - nCol, the residual degrees of freedom
@@ -854,11 +852,10 @@ namespace JALDANIA
 				throw new System.ApplicationException(String.Format("parameter p should be integer"));
 			}
 			
-			MatrixBuilder<double> MB = Matrix<double>.Build;
 			Matrix<double> temp = sigma_u;
 			if (nstep > 1)
 			{
-				Matrix<double> cov_now = MB.Dense(nPhiCol, nPhiCol, 0);
+				Matrix<double> cov_now;
 				for (int i = 0; i < nstep - 1; i++)
 				{
 					// The h-step covariance is the (h-1)-step one plus Φₕ'ΣΦₕ; the blocks are
