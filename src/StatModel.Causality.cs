@@ -1,4 +1,3 @@
-using MathNet.Numerics;
 using System;
 
 using MathNet.Numerics.LinearAlgebra; // Used for Matrix calculations

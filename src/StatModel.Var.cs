@@ -1,14 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Runtime;
-using System.Security;
-using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
-using MathNet.Numerics;
-using MathNet.Numerics.Optimization;
 using MathNet.Numerics.Statistics;
 using MathNet.Numerics.Distributions;
 

@@ -1,12 +1,9 @@
 using MathNet.Numerics.LinearAlgebra;
 using System;
-using System.Linq;
-using MathNet.Numerics;
 using MathNet.Numerics.Distributions;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MathNet.Numerics.LinearAlgebra.Factorization;
 
-using MathNet.Numerics.Statistics;
 
 namespace JALDANIA
 {

@@ -4,7 +4,6 @@ using MathNet.Numerics.LinearAlgebra.Factorization;
 using MathNet.Numerics.Distributions;
 using MathNet.Numerics.Statistics;
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 
